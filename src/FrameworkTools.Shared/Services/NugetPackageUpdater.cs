@@ -218,7 +218,7 @@ public class NugetPackageUpdater
       var current_version_raw = existing_package_versions[package_id];
       var current_version = !string.IsNullOrEmpty(current_version_raw) ? NuGetVersion.Parse(current_version_raw) : new NuGetVersion(0, 0, 0);
       var packages = loaded_data.TryGetValue(package_id, out var meta) ? meta : [];
-      foreach (var package in packages)
+      foreach (var package in packages.OrderBy(o => o.Identity.Version))
       {
         // A current major of 0 covers both a missing version (the empty placeholder parsed as
         // 0.0.0) and real 0.x versions, so any higher release is accepted. Otherwise the major
