@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using FrameworkTools.Shared;
 using FrameworkTools.Shared.Services;
 using Microsoft.Extensions.DependencyInjection;
@@ -47,5 +49,27 @@ public class NugetPackageUpdaterTests
     Assert.Equal("Directory.Packages.props = Directory.Packages.props", sln_lines[3].Trim());
     Assert.Single(sln_lines, o => o.Contains("Solution Items"));
     Assert.DoesNotContain("Gamma", File.ReadAllText(Path.Combine(folder, "Directory.Packages.props")));
+  }
+
+  [Fact]
+  public async Task Update_SkipsUnreachableSourceAndPropertyPin_AndUpdatesTheRest()
+  {
+    string folder = NewSolution("Global\nEndGlobal\n");
+    TcpListener listener = new(IPAddress.Loopback, 0);
+    listener.Start();
+    int closed_port = ((IPEndPoint)listener.LocalEndpoint).Port;
+    listener.Stop();
+    TestFiles.Write(folder, "NuGet.Config", $"<configuration><packageSources><clear /><add key=\"feed\" value=\"feed\" /><add key=\"down\" value=\"http://localhost:{closed_port}/index.json\" /></packageSources></configuration>");
+    TestFiles.Write(folder, "Tool/Tool.csproj", "<Project><ItemGroup><PackageReference Include=\"Delta\" /></ItemGroup></Project>");
+    TestFiles.Write(folder, "Directory.Packages.props", "<Project>\n  <ItemGroup>\n    <PackageVersion Include=\"Alpha\" Version=\"8.0.1\" />\n    <PackageVersion Include=\"Beta\" Version=\"$(BetaVersion)\" />\n  </ItemGroup>\n</Project>\n");
+    NugetPackageUpdater updater = new ServiceCollection().AddLogging().AddFrameworkToolsShared()
+        .BuildServiceProvider().GetRequiredService<NugetPackageUpdater>();
+
+    await updater.UpdateAllPackagesAsync(folder, CancellationToken.None);
+
+    string props = File.ReadAllText(Path.Combine(folder, "Directory.Packages.props"));
+    Assert.Contains("<PackageVersion Include=\"Alpha\" Version=\"8.0.3\" />", props);
+    Assert.Contains("<PackageVersion Include=\"Beta\" Version=\"$(BetaVersion)\" />", props);
+    Assert.DoesNotContain("Delta", props);
   }
 }

@@ -8,9 +8,9 @@ namespace FrameworkTools.Tests;
 public class ProjectScannerTests
 {
   [Fact]
-  public async Task Scan_AppliesVariablesExcludesAndSkips_AndKeepsLinksByTarget()
+  public async Task Scan_AppliesVariablesExcludesAndSkipsInsideModule_AndKeepsLinksByTarget()
   {
-    string folder = TestFiles.NewFolder();
+    string folder = Path.Combine(TestFiles.NewFolder(), "build");
     TestFiles.Write(folder, ".project/config.json", """{"modules": [{"name": "App", "relative_path": "app", "variables": {"__NAME__": "Acme"}, "exclude": ["src", "__NAME__"]}]}""");
     TestFiles.Write(folder, "other/config.json", """{"modules": []}""");
     TestFiles.Write(folder, "app/Acme/Acme.txt", "Acme app");
@@ -19,6 +19,7 @@ public class ProjectScannerTests
     TestFiles.Write(folder, "app/src2/b.cs", "");
     TestFiles.Write(folder, "app/bin/Debug/c.cs", "");
     TestFiles.Write(folder, "app/obj/Release/d.cs", "");
+    TestFiles.Write(folder, "app/build/e.cs", "");
     TestFiles.Write(folder, "app/notes.xyz", "");
     File.CreateSymbolicLink(Path.Combine(folder, "app/link.cs"), "Acme/missing.cs");
     ProjectScanner scanner = new ServiceCollection().AddLogging().AddFrameworkToolsShared()

@@ -172,9 +172,9 @@ public class NugetPackageUpdater
       List<IPackageSearchMetadata> packages = new List<IPackageSearchMetadata>();
       foreach (var repository in source_repositories)
       {
-        var resource = await repository.GetResourceAsync<PackageMetadataResource>(cancellation_token);
         try
         {
+          var resource = await repository.GetResourceAsync<PackageMetadataResource>(cancellation_token);
           // Both false flags exclude prerelease and unlisted versions, so only stable listed
           // releases are candidates.
           var metadata = (await resource.GetMetadataAsync(package_id, false, false, cache, this.nuget_logger, cancellation_token)).ToArray();
@@ -216,6 +216,10 @@ public class NugetPackageUpdater
     foreach (var package_id in existing_package_versions.Keys)
     {
       var current_version_raw = existing_package_versions[package_id];
+      // A pin that is an MSBuild property or a version range names no single version, so it is
+      // left as it is.
+      if (!string.IsNullOrEmpty(current_version_raw) && !NuGetVersion.TryParse(current_version_raw, out _))
+        continue;
       var current_version = !string.IsNullOrEmpty(current_version_raw) ? NuGetVersion.Parse(current_version_raw) : new NuGetVersion(0, 0, 0);
       var packages = loaded_data.TryGetValue(package_id, out var meta) ? meta : [];
       foreach (var package in packages.OrderBy(o => o.Identity.Version))

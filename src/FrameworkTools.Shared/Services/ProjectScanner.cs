@@ -174,49 +174,49 @@ public class ProjectScanner(ILogger<ProjectScanner> logger)
         continue;
       }
 
-      if (absolute_path.Contains("/bin/Debug/"))
-      {
-        continue;
-      }
-
-      if (absolute_path.Contains("/bin/Release/"))
-      {
-        continue;
-      }
-
-      if (absolute_path.Contains("/obj/Debug/"))
-      {
-        continue;
-      }
-
-      if (absolute_path.Contains("/obj/Release/"))
-      {
-        continue;
-      }
-
-      if (absolute_path.Contains("/.vs/"))
-      {
-        continue;
-      }
-
-      if (absolute_path.Contains("/.idea/"))
-      {
-        continue;
-      }
-
-      if (absolute_path.Contains("/build/"))
-      {
-        continue;
-      }
-
-      if (absolute_path.Contains("/global-packages/"))
-      {
-        continue;
-      }
-
-      // With module path "/p/app" and file "/p/app/src/a.cs", this leaves "/src/a.cs", and the
-      // trim gives "src/a.cs".
+      // With module path "/p/app" and file "/p/app/src/a.cs", this leaves "/src/a.cs", so the
+      // checks below see only the folders inside the module; the trim gives "src/a.cs".
       string relative_path = absolute_path[module_model.AbsolutePath.Length..];
+
+      if (relative_path.Contains("/bin/Debug/"))
+      {
+        continue;
+      }
+
+      if (relative_path.Contains("/bin/Release/"))
+      {
+        continue;
+      }
+
+      if (relative_path.Contains("/obj/Debug/"))
+      {
+        continue;
+      }
+
+      if (relative_path.Contains("/obj/Release/"))
+      {
+        continue;
+      }
+
+      if (relative_path.Contains("/.vs/"))
+      {
+        continue;
+      }
+
+      if (relative_path.Contains("/.idea/"))
+      {
+        continue;
+      }
+
+      if (relative_path.Contains("/build/"))
+      {
+        continue;
+      }
+
+      if (relative_path.Contains("/global-packages/"))
+      {
+        continue;
+      }
 
       relative_path = relative_path.TrimStart('/');
 
