@@ -3,7 +3,12 @@ using FrameworkTools.Shared;
 using FrameworkTools.Shared.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Serilog;
+using Serilog.Events;
+using Serilog.Sinks.SystemConsole.Themes;
+using System.Reflection;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Developer entry point: with no arguments it launches the web app in desktop-shell mode, and with
@@ -13,7 +18,7 @@ class Program
 {
     static async Task Main(string[] args)
     {
-        string current_exe_directory = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+        string current_exe_directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         Console.WriteLine(current_exe_directory);
         // Resolved from the executable's folder, not the current directory. The update path below
         // uses the current directory instead.
@@ -21,15 +26,15 @@ class Program
 
         // Chosen from the process architecture and OS. Any other pairing, such as x86, throws here
         // before the arguments are read, so the update option fails on it too.
-        string runtime_identifier = System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture switch
+        string runtime_identifier = RuntimeInformation.ProcessArchitecture switch
         {
-            System.Runtime.InteropServices.Architecture.Arm64 when System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows) => "win-arm64",
-            System.Runtime.InteropServices.Architecture.Arm64 when System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Linux) => "linux-arm64",
-            System.Runtime.InteropServices.Architecture.Arm64 when System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.OSX) => "osx-arm64",
-            System.Runtime.InteropServices.Architecture.X64 when System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows) => "win-x64",
-            System.Runtime.InteropServices.Architecture.X64 when System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Linux) => "linux-x64",
-            System.Runtime.InteropServices.Architecture.X64 when System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.OSX) => "osx-x64",
-            _ => throw new Exception($"Unsupported runtime architecture: {System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture}")
+            Architecture.Arm64 when RuntimeInformation.IsOSPlatform(OSPlatform.Windows) => "win-arm64",
+            Architecture.Arm64 when RuntimeInformation.IsOSPlatform(OSPlatform.Linux) => "linux-arm64",
+            Architecture.Arm64 when RuntimeInformation.IsOSPlatform(OSPlatform.OSX) => "osx-arm64",
+            Architecture.X64 when RuntimeInformation.IsOSPlatform(OSPlatform.Windows) => "win-x64",
+            Architecture.X64 when RuntimeInformation.IsOSPlatform(OSPlatform.Linux) => "linux-x64",
+            Architecture.X64 when RuntimeInformation.IsOSPlatform(OSPlatform.OSX) => "osx-x64",
+            _ => throw new Exception($"Unsupported runtime architecture: {RuntimeInformation.ProcessArchitecture}")
         };
 
         if (args.Length == 0)
@@ -76,17 +81,17 @@ class Program
             // Logs until the host is built. AddSerilog with preserveStaticLogger false then
             // replaces it.
             Log.Logger = new LoggerConfiguration()
-            .MinimumLevel.Override("Microsoft", Serilog.Events.LogEventLevel.Information)
+            .MinimumLevel.Override("Microsoft", LogEventLevel.Information)
             .Enrich.FromLogContext()
-            .WriteTo.Console(Serilog.Events.LogEventLevel.Information, "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}", null, null, null, Serilog.Sinks.SystemConsole.Themes.AnsiConsoleTheme.Code)
+            .WriteTo.Console(restrictedToMinimumLevel: LogEventLevel.Information, outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}", theme: AnsiConsoleTheme.Code)
             .CreateBootstrapLogger();
 
-            var builder = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder(args);
+            var builder = Host.CreateApplicationBuilder(args);
             builder.Configuration.AddEnvironmentVariables();
             builder.Configuration.AddCommandLine(args);
             builder.Services.AddSerilog((services, lc) => lc
                 .ReadFrom.Services(services)
-                .WriteTo.Console(Serilog.Events.LogEventLevel.Information, "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}", null, null, null, Serilog.Sinks.SystemConsole.Themes.AnsiConsoleTheme.Code)
+                .WriteTo.Console(restrictedToMinimumLevel: LogEventLevel.Information, outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}", theme: AnsiConsoleTheme.Code)
                 .Enrich.FromLogContext(), preserveStaticLogger: false);
 
             builder.Services.AddFrameworkToolsShared();
