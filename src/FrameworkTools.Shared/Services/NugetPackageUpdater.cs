@@ -21,7 +21,7 @@ public class NugetPackageUpdater
 
   public async Task UpdateAllPackagesAsync(string solution_directory, CancellationToken stopping_token)
   {
-    var solution_files = Directory.GetFiles(solution_directory, "*.sln", SearchOption.TopDirectoryOnly).ToArray();
+    var solution_files = Directory.GetFiles(solution_directory, "*.sln", SearchOption.TopDirectoryOnly);
     if (solution_files.Length == 0)
     {
       logger.LogError("No solution file found in directory {solution_directory}", solution_directory);
@@ -43,7 +43,7 @@ public class NugetPackageUpdater
     var existing_package_versions = ReadPackageVersions(solution_directory);
 
     var used_packages = new HashSet<string>();
-    foreach (var package_id in csproj_files.SelectMany(ReadPackageVersionFromProjectFile))
+    foreach (var package_id in csproj_files.SelectMany(ReadPackageIdsFromProjectFile))
       used_packages.Add(package_id);
 
     foreach (var used_package in used_packages.Where(used_package => !existing_package_versions.ContainsKey(used_package)))
@@ -127,17 +127,13 @@ public class NugetPackageUpdater
       DirectDownload = true,
       NoCache = true
     };
-    object loaded_data_lock;
-    Dictionary<string, IPackageSearchMetadata[]> loaded_data;
-    SourceRepository[] source_repositories;
-
     var settings = Settings.LoadDefaultSettings(solution_directory, null, new XPlatMachineWideSetting());
-    var source_repository = global::NuGet.Protocol.FactoryExtensionsV3.GetCoreV3(Repository.Factory, "https://api.nuget.org/v3/index.json");
+    var source_repository = Repository.Factory.GetCoreV3("https://api.nuget.org/v3/index.json");
     var source_repository_provider = new SourceRepositoryProvider(new PackageSourceProvider(settings), Repository.Provider.GetCoreV3());
 
-    loaded_data_lock = new object();
-    loaded_data = new Dictionary<string, IPackageSearchMetadata[]>(StringComparer.OrdinalIgnoreCase);
-    source_repositories = source_repository_provider
+    var loaded_data_lock = new object();
+    var loaded_data = new Dictionary<string, IPackageSearchMetadata[]>(StringComparer.OrdinalIgnoreCase);
+    var source_repositories = source_repository_provider
       .GetRepositories()
       .DefaultIfEmpty(source_repository)
       .OrderBy(o =>
@@ -151,7 +147,7 @@ public class NugetPackageUpdater
 
     foreach (var repository in source_repositories)
     {
-      this.logger.LogInformation("Source repository: {@obj}", new
+      this.logger.LogInformation("Source repository: {@package_source}", new
       {
         repository.PackageSource.Name,
         repository.PackageSource.Source,
@@ -229,7 +225,7 @@ public class NugetPackageUpdater
         // must match: from 8.0.1, 8.0.3 is taken and 9.0.0 is skipped.
         if (package.Identity.Version > current_version && (current_version.Major == 0 || current_version.Major == package.Identity.Version.Major))
         {
-          logger.LogInformation("Found newer version {a} of {package_id}", package.Identity.Version, package_id);
+          logger.LogInformation("Found newer version {version} of {package_id}", package.Identity.Version, package_id);
           newer_package_versions[package.Identity.Id] = package.Identity.Version.ToString();
           continue;
         }
@@ -246,7 +242,7 @@ public class NugetPackageUpdater
       if (newer_package_versions[package_id] == existing_package_versions[package_id])
         continue;
 
-      logger.LogWarning("Upgrade {package_id} from {a} to {b}", package_id, existing_package_versions[package_id], newer_package_versions[package_id]);
+      logger.LogWarning("Upgrade {package_id} from {current_version} to {newer_version}", package_id, existing_package_versions[package_id], newer_package_versions[package_id]);
     }
 
     return newer_package_versions;
@@ -254,9 +250,9 @@ public class NugetPackageUpdater
 
   private void EnsureDirectoryPackagePropsIsInSolutionItems(string[] solution_files)
   {
-    foreach (var s in solution_files)
+    foreach (var solution_file in solution_files)
     {
-      var dir = Path.GetDirectoryName(s)!;
+      var dir = Path.GetDirectoryName(solution_file)!;
       var path = Path.Combine(dir, "Directory.Packages.props");
       // Solutions without the central file in their own folder are left unchanged.
       if (!File.Exists(path))
@@ -264,7 +260,7 @@ public class NugetPackageUpdater
         continue;
       }
 
-      var sln_lines = File.ReadAllLines(s).ToList();
+      var sln_lines = File.ReadAllLines(solution_file).ToList();
       // This text check makes repeated runs add the entry only once.
       if (sln_lines.All(o => !o.Contains("Directory.Packages.props = Directory.Packages.props")))
       {
@@ -276,7 +272,7 @@ public class NugetPackageUpdater
           if (sln_lines[solution_section + 1].Contains("ProjectSection(SolutionItems) = preProject"))
           {
             sln_lines.Insert(solution_section + 2, "    Directory.Packages.props = Directory.Packages.props");
-            File.WriteAllLines(s, sln_lines);
+            File.WriteAllLines(solution_file, sln_lines);
             continue;
           }
         }
@@ -292,15 +288,14 @@ public class NugetPackageUpdater
             "\t\tDirectory.Packages.props = Directory.Packages.props",
             "\tEndProjectSection",
             "EndProject"
-          }.ToList();
+          };
 
           var result = new List<string>();
           result.AddRange(sln_lines.Take(insert_at));
           result.AddRange(lines_to_insert);
           result.AddRange(sln_lines.Skip(insert_at));
 
-          sln_lines = result;
-          File.WriteAllLines(s, sln_lines);
+          File.WriteAllLines(solution_file, result);
           continue;
         }
       }
@@ -311,7 +306,7 @@ public class NugetPackageUpdater
   /// Only the Include attribute is read, and duplicates within one project collapse through the
   /// set.
   /// </summary>
-  private IReadOnlyList<string> ReadPackageVersionFromProjectFile(string csproj_file)
+  private IReadOnlyList<string> ReadPackageIdsFromProjectFile(string csproj_file)
   {
     var packages = new HashSet<string>();
 
