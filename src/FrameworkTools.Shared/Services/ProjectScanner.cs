@@ -121,7 +121,7 @@ public class ProjectScanner(ILogger<ProjectScanner> logger)
 
       // All modules are registered before any files load, so the project's module list is complete
       // first.
-      foreach (ModuleConfig module_config in project_root_config!.Modules)
+      foreach (ModuleConfig module_config in project_root_config.Modules)
       {
         ModuleModel module_model = new()
         {
@@ -234,7 +234,7 @@ public class ProjectScanner(ILogger<ProjectScanner> logger)
           .Any(o => relative_path.EndsWith(o));
 
       // Exclude entries are prefixes of the relative path, so "src" also excludes "src2/x.cs".
-      bool is_excluded = module_model.Exclude!
+      bool is_excluded = module_model.Exclude
           .Any(o => relative_path.StartsWith(o));
 
       bool has_any_allowed_extension = has_allowed_text_extension || has_allowed_binary_extension;
@@ -249,7 +249,7 @@ public class ProjectScanner(ILogger<ProjectScanner> logger)
 
           // Replacements run in dictionary order, so a value that contains another value can be
           // rewritten differently depending on that order.
-          foreach ((string variable, string value) in module_model.Variables!)
+          foreach ((string variable, string value) in module_model.Variables)
           {
             // The relative path is rewritten after the exclude check, so exclude prefixes must use
             // real names, not variable names.
@@ -279,7 +279,7 @@ public class ProjectScanner(ILogger<ProjectScanner> logger)
 
           DateTimeOffset timestamp = File.GetLastWriteTimeUtc(absolute_path);
 
-          foreach ((string variable, string value) in module_model.Variables!)
+          foreach ((string variable, string value) in module_model.Variables)
           {
             relative_path = relative_path.Replace(value, variable);
             content = content.Replace(value, variable);
